@@ -7,15 +7,16 @@ using System.Text;
 namespace SqlServerStandIn
 {
     /// <summary>
-    /// Only what MariaDB reads differently is changed: [bracketed] and db.dbo.table names, and
-    /// T-SQL CONVERT(type, expression[, style]). String literals and comments are left untouched
-    /// (the session runs with NO_BACKSLASH_ESCAPES, so backslashes stay plain characters).
+    /// Only what MariaDB reads differently is changed: [bracketed] and db.dbo.table names,
+    /// T-SQL CONVERT(type, expression[, style]) and LIKE patterns. Other string literals and
+    /// comments are left untouched: the session runs with NO_BACKSLASH_ESCAPES, so backslashes
+    /// in them stay plain characters.
     /// </summary>
     public static class SqlRewriter
     {
         public static string Rewrite(string sql)
         {
-            return RewriteConverts(RewriteIdentifiers(sql));
+            return ProtectLiterals(RewriteLikes(RewriteConverts(RewriteIdentifiers(sql))));
         }
 
         /// <summary>Length of the literal or comment starting at i, or 0 when none starts there.</summary>
@@ -147,6 +148,140 @@ namespace SqlServerStandIn
                 }
             }
             return result.ToString();
+        }
+
+        #endregion
+
+        #region LIKE
+
+        /// <summary>
+        /// MariaDB's LIKE keeps \ as its escape character even under NO_BACKSLASH_ESCAPES, where
+        /// T-SQL has none: a backslash in a LIKE pattern (a literal or a @parameter) is doubled,
+        /// unless the statement names its own ESCAPE character.
+        /// </summary>
+        private static string RewriteLikes(string s)
+        {
+            StringBuilder result = new StringBuilder();
+            int i = 0;
+            while (i < s.Length)
+            {
+                int literal = LiteralLength(s, i);
+                if (literal > 0)
+                {
+                    result.Append(s, i, literal);
+                    i += literal;
+                    continue;
+                }
+                if (!IsWordChar(s[i]))
+                {
+                    result.Append(s[i]);
+                    i++;
+                    continue;
+                }
+                int end = WordEnd(s, i);
+                result.Append(s, i, end - i);
+                bool isLike = string.Compare(s, i, "like", 0, 4, StringComparison.OrdinalIgnoreCase) == 0 && end - i == 4;
+                i = end;
+                if (!isLike)
+                {
+                    continue;
+                }
+                int start = i;
+                while (start < s.Length && char.IsWhiteSpace(s[start]))
+                {
+                    start++;
+                }
+                if (start < s.Length - 1 && (s[start] == 'N' || s[start] == 'n') && s[start + 1] == '\'')
+                {
+                    start++;
+                }
+                int patternEnd = start;
+                if (start < s.Length && s[start] == '\'')
+                {
+                    patternEnd = start + LiteralLength(s, start);
+                }
+                else if (start < s.Length && s[start] == '@')
+                {
+                    patternEnd = WordEnd(s, start + 1);
+                }
+                if (patternEnd == start || HasEscape(s, patternEnd))
+                {
+                    continue;
+                }
+                string pattern = s.Substring(start, patternEnd - start);
+                result.Append(s, i, start - i);
+                result.Append(pattern[0] == '@' ? "REPLACE(" + pattern + @",'\','\\')" : pattern.Replace(@"\", @"\\"));
+                i = patternEnd;
+            }
+            return result.ToString();
+        }
+
+        private static bool HasEscape(string s, int i)
+        {
+            while (i < s.Length && char.IsWhiteSpace(s[i]))
+            {
+                i++;
+            }
+            return WordEnd(s, i) - i == 6 && string.Compare(s, i, "escape", 0, 6, StringComparison.OrdinalIgnoreCase) == 0;
+        }
+
+        #endregion
+
+        #region Literals
+
+        /// <summary>
+        /// MySql.Data's own parser reads \' as an escaped quote whatever the sql_mode, and would
+        /// then look for @parameters inside the literal. A literal where an odd run of backslashes
+        /// meets a quote is therefore sent as the same text in hexadecimal (_utf8mb4 X'...').
+        /// </summary>
+        private static string ProtectLiterals(string s)
+        {
+            StringBuilder result = new StringBuilder();
+            int i = 0;
+            while (i < s.Length)
+            {
+                int literal = LiteralLength(s, i);
+                if (literal == 0)
+                {
+                    result.Append(s[i]);
+                    i++;
+                    continue;
+                }
+                string text = s.Substring(i, literal);
+                i += literal;
+                if (text[0] != '\'' || !HasOddBackslashesBeforeQuote(text))
+                {
+                    result.Append(text);
+                    continue;
+                }
+                int n = result.Length;
+                if (n > 0 && (result[n - 1] == 'N' || result[n - 1] == 'n') && (n == 1 || !IsWordChar(result[n - 2])))
+                {
+                    result.Length = n - 1;
+                }
+                string value = text.Substring(1, text.Length - 2).Replace("''", "'");
+                result.Append(" _utf8mb4 X'").Append(System.Convert.ToHexString(Encoding.UTF8.GetBytes(value))).Append("' ");
+            }
+            return result.ToString();
+        }
+
+        private static bool HasOddBackslashesBeforeQuote(string literal)
+        {
+            int run = 0;
+            for (int i = 1; i < literal.Length; i++)
+            {
+                if (literal[i] == '\\')
+                {
+                    run++;
+                    continue;
+                }
+                if (literal[i] == '\'' && run % 2 == 1)
+                {
+                    return true;
+                }
+                run = 0;
+            }
+            return false;
         }
 
         #endregion

@@ -455,7 +455,13 @@ namespace SqlServerStandIn
                 return mariaDb;
             }
             mariaDb?.Dispose();
-            mariaDb = new MySqlConnection(mariaDbConnectionString);
+            // No pooling, so the session's sql_mode never reaches another user of the same
+            // connection string in this process.
+            MySqlConnectionStringBuilder settings = new MySqlConnectionStringBuilder(mariaDbConnectionString)
+            {
+                Pooling = false,
+            };
+            mariaDb = new MySqlConnection(settings.ConnectionString);
             mariaDb.Open();
             // Backslashes are plain characters in T-SQL literals and LIKE patterns.
             using (MySqlCommand mode = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@SESSION.sql_mode, ',NO_BACKSLASH_ESCAPES')", mariaDb))
@@ -479,6 +485,13 @@ namespace SqlServerStandIn
                 using (MySqlCommand command = new MySqlCommand(SqlRewriter.Rewrite(statement), MariaDb()))
                 {
                     command.Parameters.AddRange(parameters.ToArray());
+                    if (parameters.Count > 0)
+                    {
+                        // MySql.Data escapes text-protocol parameter values with backslashes even
+                        // under NO_BACKSLASH_ESCAPES; a server-side prepared statement sends them
+                        // as they are.
+                        command.Prepare();
+                    }
                     using (MySqlDataReader reader = command.ExecuteReader())
                     {
                         do

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DICommon;
+using DataImporterDAO;
+using DataImporterDAO.DIEnum;
+using MySql.Data.MySqlClient;
+using SqlServerStandIn;
+using Xunit;
+
+namespace DIExtraction.Tests
+{
+    /// <summary>
+    /// The Mirovel job against the SQL Server stand-in, whose tables live in the MariaDB database DOCUMENT.
+    /// </summary>
+    public class MirovelTests : Staging
+    {
+        private static readonly TdsServer Server;
+        private static readonly string DocumentDb;
+
+        private readonly DashboardViewModel dashboard = new DashboardViewModel { ImportID = NewImportID() };
+        private readonly string root;
+        private readonly MirovelConfig config;
+
+        static MirovelTests()
+        {
+            DbConfig staging = DIConfig.DIConfigInstance.DbConfig;
+            DocumentDb = new MySqlConnectionStringBuilder(DbAccess.MySqlConnection(staging).ConnectionString) { Database = "DOCUMENT" }.ConnectionString;
+            Document(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "mirovel-schema.sql")));
+            Server = new TdsServer(0, DocumentDb);
+            Server.Start();
+        }
+
+        public MirovelTests()
+        {
+            root = "/R" + dashboard.ImportID;
+            config = new MirovelConfig
+            {
+                DbConfig = new DbConfig { Server = "127.0.0.1", Port = Server.Port, Database = "DOCUMENT", User = "importer", Password = "any", CommandTimeout = 30 },
+                RootPaths = new List<RootPath> { new RootPath { Path = root } }
+            };
+        }
+
+        private static void Document(string sql, params object[] values)
+        {
+            using (var connection = new MySqlConnection(DocumentDb))
+            {
+                connection.Open();
+                var command = new MySqlCommand(sql, connection);
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("@p" + i, values[i]);
+                }
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>A Mirovel document of the test's root path (a version when parent is given).</summary>
+        private void AddMirovelDocument(string id, string path, string name, string created, string updated = null, string parent = null, string version = "")
+        {
+            Document("INSERT INTO doc_documents VALUES (@p0, @p1, @p2, @p3, '.pdf', @p4, @p5, @p6, @p7)", id + root, root, path, name, created, updated, version, parent == null ? null : parent + root);
+        }
+
+        private void AddVariable(string id, string name, string value, decimal? number = null, string date = null)
+        {
+            Document("INSERT INTO doc_variable VALUES (@p0, @p1, @p2, @p3, @p4)", id + root, name, value, number, date);
+        }
+
+        /// <summary>Stores the configuration and maps each source category (label) to one portal category with the given metadata.</summary>
+        private void CreateImport(string[] categories, params (string Label, MetadataTypeEnum? Type)[] metadata)
+        {
+            DbAccess.InsertConfiguration(dashboard.ImportID, config);
+            using (var connection = Open())
+            {
+                int portal = DbAccess.InsertFilingCategory("Portal", dashboard.ImportID, connection);
+                foreach (string category in categories)
+                {
+                    int source = DbAccess.InsertFilingCategory(category, dashboard.ImportID, connection);
+                    DbAccess.InsertMappingFilingCategory(source, portal, connection);
+                    foreach (var (label, type) in metadata)
+                    {
+                        DbAccess.InsertMetadata(label, source.ToString(), null, "", dashboard.ImportID, connection, type);
+                    }
+                }
+            }
+        }
+
+        private void Extract()
+        {
+            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, dashboard);
+        }
+
+        /// <summary>The import's documents as "id_source|name|extension|parent's id_source|version|status".</summary>
+        private List<string> Staged()
+        {
+            return Rows("SELECT CONCAT_WS('|', REPLACE(d.id_source, @p1, ''), REPLACE(d.name, @p1, ''), d.extension, COALESCE(REPLACE(p.id_source, @p1, ''), '-'), COALESCE(d.version, '-'), " +
+                "COALESCE(d.import_status, '-')) FROM document d LEFT JOIN document p ON p.id = d.parent_id WHERE d.import_id = @p0 ORDER BY d.id", dashboard.ImportID, root)
+                .Select(r => r[0]).ToList();
+        }
+
+        [Fact]
+        public void ExtractsDocumentsWithVersionsCommentsAndMetadata()
+        {
+            AddMirovelDocument("D1", "INVOICES/", "Invoice", "2021-03-01 09:00:00", "2021-03-04 10:00:00.250");
+            AddMirovelDocument("V1", "INVOICES/", "Invoice", "2021-03-01 09:00:00", "2021-03-02 10:00:00", parent: "D1", version: "1");
+            AddMirovelDocument("D2", "INVOICES/", "Receipt", "2021-03-02 08:00:00");
+            AddVariable("V1", "title", "Invoice March");
+            AddVariable("V1", "amount", null, 1234.5m);
+            AddVariable("V1", "due", null, date: "2021-04-30 00:00:00");
+            AddVariable("D2", "title", "N/A");
+            Document("INSERT INTO doc_comment VALUES (@p0, @p1)", "D1" + root,
+                "<Comments><CommentList><Comment><Date>2021-03-04</Date><User>jdoe</User><Value>rÃ©sumÃ© checked</Value></Comment></CommentList></Comments>");
+            WriteFile("Mapping/ReplaceValues.csv", "N/A;Unknown\n");
+            CreateImport(new[] { root + "/INVOICES/" }, ("title", null), ("amount", MetadataTypeEnum.Number), ("due", MetadataTypeEnum.DateTime), ("CreationDateMirovel", null));
+
+            Extract();
+
+            Assert.Equal(new[]
+                {
+                    "D2|Receipt|.pdf|-|-|-", "D2|CD2|.pdf|D2|1|-",
+                    "D1|Invoice|.pdf|-|-|-", "V1|Invoice|.pdf|D1|1|-", "V1|CV1|.pdf|D1|2|-", "D1|CD1|.pdf|D1|3|-"
+                }, Staged());
+            Assert.Equal(new[]
+                {
+                    "Receipt:title=Unknown", "Receipt:amount=NULL", "Receipt:due=NULL", "Receipt:CreationDateMirovel=2021-03-02",
+                    "Invoice:title=Invoice March", "Invoice:amount=1234.5000", "Invoice:due=2021-04-30", "Invoice:CreationDateMirovel=2021-03-01"
+                }, MetadataValues(dashboard.ImportID));
+            Assert.Equal(new[] { "[2021-03-04] jdoe : résumé checked" },
+                Rows("SELECT c.comment FROM document_comment c JOIN document d ON d.id = c.id_document WHERE d.import_id = @p0", dashboard.ImportID).Select(r => r[0]));
+            Assert.Equal((2, 2, 2, 0, true, true), (dashboard.NbDocsTotal, dashboard.NbDocstoImportTotal, dashboard.NbDocsExtracted, dashboard.NbDocsErrorExtraction, dashboard.StartImport, dashboard.EndExtraction));
+            Assert.Equal(DICommon.Resources.Resource.DataImporterUI_Message_EndExtraction, dashboard.Messages.Last().Message);
+            // The root path resumes 100 ms after the last document extracted.
+            var saved = (MirovelConfig)DbAccess.GetConfigurationByImportID(dashboard.ImportID).SerializedConfig;
+            Assert.Equal("2021-03-04 10:00:00.350", saved.RootPaths.Single().ImportFromDate);
+        }
+    }
+}
