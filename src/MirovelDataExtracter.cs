@@ -175,8 +175,8 @@ namespace DIExtraction
                 dashboardViewModel.SuspendTreatement();
                 dashboardViewModel.StopTreatement();
 
-                // On a normal run, documents already staged are first given a temporary status
-                // (null is passed). After extraction, line 240 moves them back to toImport.
+                // On a normal run, documents staged earlier and still waiting (null) are first
+                // moved to toImport, so the counters see them. After extraction, they go back to null.
                 if (dashboardViewModel.RestartImport == false)
                 {
                     DbAccess.UpdateStatusOfDocuments(null, (int)DIEnum.DocumentImportStatus.toImport, dashboardViewModel.ImportID, this.MysqlConnection);
@@ -590,9 +590,9 @@ namespace DIExtraction
 
                     // Check if documentModificationDate has a valid format            
                     DateTime isDateValid;
-                    // The staged date is written back only when it parses, and it is normalised to
+                    // The source's new date is stored only when it parses, and it is normalised to
                     // second precision.
-                    if (DateTime.TryParse(documentModificationDate, out isDateValid))
+                    if (DateTime.TryParse(document.ModificationDate, out isDateValid))
                     {
                         DbAccess.UpdateModificationDateOfDocument(
                             document.Id,

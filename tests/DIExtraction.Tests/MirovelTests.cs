@@ -134,5 +134,64 @@ namespace DIExtraction.Tests
             var saved = (MirovelConfig)DbAccess.GetConfigurationByImportID(dashboard.ImportID).SerializedConfig;
             Assert.Equal("2021-03-04 10:00:00.350", saved.RootPaths.Single().ImportFromDate);
         }
+
+        [Fact]
+        public void GivesTheLongestCategoryUnderAWildcardPathAndStagesDocumentsWithoutOneInError()
+        {
+            config.DocPaths.Add(new MirovelConfig.DocPath { Value = "ARCHIVE/", StartWith = "true" });
+            AddMirovelDocument("A1", "ARCHIVE/2020/JAN/", "January", "2021-01-10 09:00:00");
+            AddMirovelDocument("A2", "ARCHIVE/OTHER/", "Other", "2021-01-11 09:00:00");
+            AddMirovelDocument("I1", "INVOICES/", "Invoice", "2021-01-12 09:00:00");
+            CreateImport(new[] { root + "/ARCHIVE/", root + "/ARCHIVE/2020/" });
+            Rows("UPDATE filing_category SET id_dms = @p1 WHERE import_id = @p0 AND id_dms = @p2", dashboard.ImportID, root + "/INVOICES/", root + "/ARCHIVE/");
+
+            Extract();
+
+            Assert.Equal(new[] { "January|" + root + "/ARCHIVE/2020/|-", "CA1|" + root + "/ARCHIVE/2020/|-", "Other|-|1" },
+                Rows("SELECT CONCAT_WS('|', REPLACE(d.name, @p1, ''), COALESCE(c.id_dms, '-'), COALESCE(d.import_status, '-')) FROM document d " +
+                    "LEFT JOIN filing_category c ON c.id = d.id_filing_category WHERE d.import_id = @p0 ORDER BY d.id", dashboard.ImportID, root).Select(r => r[0]));
+            Assert.Equal(new[] { "Other:" + DICommon.Resources.Resource.DataImporter_ErrorWhileExtraction + DICommon.Resources.Resource.DataImporter_DataExtracter_NoFilingCategoryFound },
+                Errors(dashboard.ImportID));
+            Assert.Equal((2, 1, 1), (dashboard.NbDocsTotal, dashboard.NbDocsExtracted, dashboard.NbDocsErrorExtraction));
+        }
+
+        [Fact]
+        public void SecondRunSkipsUnchangedDocumentsAndUpdatesModifiedOnes()
+        {
+            AddMirovelDocument("D1", "INVOICES/", "Invoice", "2021-03-01 10:00:00");
+            AddMirovelDocument("D2", "INVOICES/", "Receipt", "2021-03-02 10:00:00");
+            CreateImport(new[] { root + "/INVOICES/" });
+            Extract();
+            Document("UPDATE doc_documents SET doc_updatedate = '2021-05-01 10:00:00' WHERE doc_docid = @p0", "D1" + root);
+            AddMirovelDocument("V1", "INVOICES/", "Invoice", "2021-03-01 10:00:00", "2021-04-01 10:00:00", parent: "D1", version: "1");
+
+            // A full rescan: the root path no longer resumes from its saved date.
+            config.RootPaths.Single().ImportFromDate = null;
+            var secondRun = new DashboardViewModel { ImportID = dashboard.ImportID };
+            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, secondRun);
+
+            // Both documents were still waiting for import; only the modified one is extracted again.
+            Assert.Equal((1, 2, 1), (secondRun.NbDocsTotal, secondRun.NbDocstoImportTotal, secondRun.NbDocsExtracted));
+            Assert.Equal(new[] { "D1|Invoice|.pdf|-|-|-", "D1|CD1|.pdf|D1|1|-", "D2|Receipt|.pdf|-|-|-", "D2|CD2|.pdf|D2|1|-", "V1|Invoice|.pdf|D1|2|-", "V1|CV1|.pdf|D1|3|-", "D1|CD1|.pdf|D1|3|-" },
+                Staged());
+            Assert.Equal(new[] { "2021-05-01 10:00:00.000", "2021-03-02 10:00:00.000" },
+                Rows("SELECT modification_date FROM document WHERE import_id = @p0 AND parent_id IS NULL ORDER BY id", dashboard.ImportID).Select(r => DateTime.Parse(r[0]).ToString("yyyy-MM-dd HH:mm:ss.fff")));
+        }
+
+        [Fact]
+        public void ExtractsOnlyTheDocumentsOfTheDateRange()
+        {
+            config.ImportFromDate = "2021-02-01";
+            config.ImportToDate = "2021-02-28";
+            AddMirovelDocument("J", "INVOICES/", "January", "2021-01-15 10:00:00");
+            AddMirovelDocument("F", "INVOICES/", "February", "2021-01-15 10:00:00", "2021-02-15 10:00:00");
+            AddMirovelDocument("M", "INVOICES/", "March", "2021-03-15 10:00:00");
+            CreateImport(new[] { root + "/INVOICES/" });
+
+            Extract();
+
+            Assert.Equal(new[] { "F|February|.pdf|-|-|-", "F|CF|.pdf|F|1|-" }, Staged());
+            Assert.Equal(1, dashboard.NbDocsTotal);
+        }
     }
 }
