@@ -71,7 +71,6 @@ namespace DIExtraction.Tests
             WriteFile("in/scan1.xml", "<doc><title>Scan 1</title></doc>");
             WriteFile("in/scan1.tif", "image");
             WriteFile("in/scan2.xml", "<doc><title>Scan 2</title></doc>");
-            WriteFile("ImportsData/Temp/0_scan1.xml", "an earlier file of that name");
 
             int importID = Start(Config(FileExtension.XML, "in", useSameName: true), "/doc");
 
@@ -107,6 +106,7 @@ namespace DIExtraction.Tests
             WriteFile("in/1-bad.xml", "<docs><doc><title>Late</title><issued>2021-03-05</issued><file>/share/late.pdf</file></doc>" +
                 "<doc><title>No file</title></doc></docs>");
             WriteFile("in/2-broken.xml", "<docs><doc>");
+            WriteFile("ImportsData/Temp/0_2-broken.xml", "an earlier file of that name");
             WriteFile("in/3-good.xml", "<docs><doc><title>Good</title><amount>12x</amount><file>/share/good.pdf</file></doc></docs>");
 
             int importID = Start(Config(FileExtension.XML, "in", "/docs/doc/file"), "/docs/doc");
@@ -125,7 +125,7 @@ namespace DIExtraction.Tests
                 }, Errors(importID).OrderBy(e => e));
             Assert.Equal(4, dashboard.NbDocsErrorExtraction);
             Assert.Equal(4, dashboard.Messages.Count(m => m.Color == "Red"));
-            Assert.True(File.Exists(Path.Combine(WorkFolder, "ImportsData/Temp/0_2-broken.xml")));
+            Assert.True(File.Exists(Path.Combine(WorkFolder, "ImportsData/Temp/0_2-broken_0.xml")));
         }
 
         [Fact]
