@@ -588,7 +588,7 @@ namespace DIExtraction
                     // null here follows the same status convention as ExtractDocuments.
                     DbAccess.UpdateDocument(document.Id, null, dashboardViewModel.ImportID, this.MysqlConnection);
 
-                    // Check if documentModificationDate has a valid format            
+                    // Check if the document's modification date has a valid format
                     DateTime isDateValid;
                     // The source's new date is stored only when it parses, and it is normalised to
                     // second precision.
