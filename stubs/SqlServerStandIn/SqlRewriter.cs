@@ -58,6 +58,35 @@ namespace SqlServerStandIn
             return char.IsLetterOrDigit(c) || c == '_' || c == '$' || c == '#' || c == '@';
         }
 
+        /// <summary>
+        /// Copies s with its literals, comments and other characters untouched, handing each word
+        /// (its start and end) to rewrite, which appends what stands for it and returns where to go on.
+        /// </summary>
+        private static string RewriteWords(string s, Func<int, int, StringBuilder, int> rewrite)
+        {
+            StringBuilder result = new StringBuilder();
+            int i = 0;
+            while (i < s.Length)
+            {
+                int literal = LiteralLength(s, i);
+                if (literal > 0)
+                {
+                    result.Append(s, i, literal);
+                    i += literal;
+                }
+                else if (!IsWordChar(s[i]))
+                {
+                    result.Append(s[i]);
+                    i++;
+                }
+                else
+                {
+                    i = rewrite(i, WordEnd(s, i), result);
+                }
+            }
+            return result.ToString();
+        }
+
         private static int WordEnd(string s, int i)
         {
             while (i < s.Length && IsWordChar(s[i]))
@@ -161,32 +190,14 @@ namespace SqlServerStandIn
         /// </summary>
         private static string RewriteLikes(string s)
         {
-            StringBuilder result = new StringBuilder();
-            int i = 0;
-            while (i < s.Length)
+            return RewriteWords(s, (i, end, result) =>
             {
-                int literal = LiteralLength(s, i);
-                if (literal > 0)
-                {
-                    result.Append(s, i, literal);
-                    i += literal;
-                    continue;
-                }
-                if (!IsWordChar(s[i]))
-                {
-                    result.Append(s[i]);
-                    i++;
-                    continue;
-                }
-                int end = WordEnd(s, i);
                 result.Append(s, i, end - i);
-                bool isLike = string.Compare(s, i, "like", 0, 4, StringComparison.OrdinalIgnoreCase) == 0 && end - i == 4;
-                i = end;
-                if (!isLike)
+                if (end - i != 4 || string.Compare(s, i, "like", 0, 4, StringComparison.OrdinalIgnoreCase) != 0)
                 {
-                    continue;
+                    return end;
                 }
-                int start = i;
+                int start = end;
                 while (start < s.Length && char.IsWhiteSpace(s[start]))
                 {
                     start++;
@@ -206,14 +217,13 @@ namespace SqlServerStandIn
                 }
                 if (patternEnd == start || HasEscape(s, patternEnd))
                 {
-                    continue;
+                    return end;
                 }
                 string pattern = s.Substring(start, patternEnd - start);
-                result.Append(s, i, start - i);
+                result.Append(s, end, start - end);
                 result.Append(pattern[0] == '@' ? "REPLACE(" + pattern + @",'\','\\')" : pattern.Replace(@"\", @"\\"));
-                i = patternEnd;
-            }
-            return result.ToString();
+                return patternEnd;
+            });
         }
 
         private static bool HasEscape(string s, int i)
@@ -291,24 +301,8 @@ namespace SqlServerStandIn
         /// <summary>Rewrites every CONVERT(type, expression[, style]), the inner ones first.</summary>
         private static string RewriteConverts(string s)
         {
-            StringBuilder result = new StringBuilder();
-            int i = 0;
-            while (i < s.Length)
+            return RewriteWords(s, (i, end, result) =>
             {
-                int literal = LiteralLength(s, i);
-                if (literal > 0)
-                {
-                    result.Append(s, i, literal);
-                    i += literal;
-                    continue;
-                }
-                if (!IsWordChar(s[i]))
-                {
-                    result.Append(s[i]);
-                    i++;
-                    continue;
-                }
-                int end = WordEnd(s, i);
                 string word = s.Substring(i, end - i);
                 int open = end;
                 while (open < s.Length && char.IsWhiteSpace(s[open]))
@@ -322,14 +316,12 @@ namespace SqlServerStandIn
                     {
                         string style = arguments.Count > 2 ? arguments[2].Trim() : null;
                         result.Append(Convert(arguments[0], RewriteConverts(arguments[1]).Trim(), style));
-                        i = close + 1;
-                        continue;
+                        return close + 1;
                     }
                 }
                 result.Append(word);
-                i = end;
-            }
-            return result.ToString();
+                return end;
+            });
         }
 
         /// <summary>The top-level comma-separated arguments of the parenthesis opened at open.</summary>
