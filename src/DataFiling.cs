@@ -78,6 +78,7 @@ namespace DIExtraction
                 List<string[]> lstFilingCategories = Utility.LoadCsvFile(DIConst.CSV_MAPPING_FILING_CATEGORIES_PATH);
                 if (lstFilingCategories != null && lstFilingCategories.Count > 0)
                 {
+                    int linesRead = lstFilingCategories.Count;
                     lstFilingCategories = Utility.RemoveFirstLineIfHeader(DIConst.CSV_MAPPING_FILING_CATEGORIES_HEADER, lstFilingCategories);
                     Dictionary<string, int> filingCategorytPortalLabelVsIdMapping = new Dictionary<string, int>();
                     Dictionary<string, int> filingCategoryLabelVsIdMapping = new Dictionary<string, int>();
@@ -108,9 +109,9 @@ namespace DIExtraction
                         }
                         else
                         {
-                            // The reported line number is one-based after the header was removed,
-                            // and the first invalid row aborts the whole file.
-                            throw new Exception(string.Format(DICommon.Resources.Resource.DataImporter_InvalidConfigurationMappingFilingRule, lstFilingCategories.IndexOf(strFilingCategory) + 1, DIConst.CSV_MAPPING_FILING_CATEGORIES_PATH));
+                            // The reported line number is one-based in the file, the header line
+                            // counted, and the first invalid row aborts the whole file.
+                            throw new Exception(string.Format(DICommon.Resources.Resource.DataImporter_InvalidConfigurationMappingFilingRule, lstFilingCategories.IndexOf(strFilingCategory) + 1 + linesRead - lstFilingCategories.Count, DIConst.CSV_MAPPING_FILING_CATEGORIES_PATH));
                         }
                     }
                 }
@@ -194,7 +195,7 @@ namespace DIExtraction
                                 {
                                     // Invalid metadata rows are skipped with a warning rather than
                                     // failing the import.
-                                    LogManager.Warn(string.Format("Metadata's Mapping is not valid. Please, verify line containing : {0};{1}", metaData[0], metaData[1]), typeof(DataFiling));
+                                    LogManager.Warn(string.Format("Metadata's Mapping is not valid. Please, verify line containing : {0}", string.Join(";", metaData)), typeof(DataFiling));
                                 }
                             }
                         }

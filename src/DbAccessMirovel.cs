@@ -473,11 +473,12 @@ namespace DIExtraction
                     if (!restartImport)
                     {
                         // The root's previous from date is kept in two cases: when no new dates
-                        // are given, or when it parses and falls after the new from date or before
-                        // the new to date. For example, with a previous date of 2020-06-01 and a
-                        // new from date of 2020-01-01, the root keeps 2020-06-01. restartImport
-                        // skips this check, so the new from date always applies.
-                        if ((string.IsNullOrEmpty(importFromDate) && string.IsNullOrEmpty(importToDate)) || (DateTime.TryParse(temporaryImportFromDate, out DateTime valPreviousFromDate) && ((parsedImportFromDate && importFromDateValue < valPreviousFromDate) || (parsedImportToDate && valPreviousFromDate < importToDateValue))))
+                        // are given, or when it parses and lies inside the new range: after the new
+                        // from date and before the new to date, each bound checked when it is given.
+                        // For example, with a previous date of 2020-06-01 and a new from date of
+                        // 2020-01-01, the root keeps 2020-06-01. restartImport skips this check, so
+                        // the new from date always applies.
+                        if ((string.IsNullOrEmpty(importFromDate) && string.IsNullOrEmpty(importToDate)) || (DateTime.TryParse(temporaryImportFromDate, out DateTime valPreviousFromDate) && ((!parsedImportFromDate || importFromDateValue < valPreviousFromDate) && (!parsedImportToDate || valPreviousFromDate < importToDateValue))))
                         {
                             rootPath.ImportFromDate = temporaryImportFromDate;
                         }

@@ -499,23 +499,20 @@ namespace DIExtraction
             }
             else if (metadata.MetadataSettings?.Type == DIEnum.MetadataTypeEnum.Decimal || metadata.MetadataSettings?.Type == DIEnum.MetadataTypeEnum.Numeric)
             {
-                // The number only has to parse under the current culture. The stored text is the
-                // original value, with the group separator removed and the configured decimal
-                // separator turned into a comma. For example, "1.234,5" with group "." and
-                // separator "," becomes "1234,5". The separators are replaced only after the parse
-                // succeeds, so a value that fails the parse throws with the raw node value.
-                if (decimal.TryParse(value, out decimal outDecimal) || int.TryParse(value, out int outInteger))
+                // The stored text is the original value, with the group separator removed and the
+                // configured decimal separator turned into a comma. For example, "1.234,5" with
+                // group "." and separator "," becomes "1234,5". The separators are replaced before
+                // the parse, and the result only has to parse under the current culture; a value
+                // that fails the parse throws with the raw node value.
+                if (!string.IsNullOrEmpty(metadata.MetadataSettings?.GroupNumeric))
                 {
-                    if (!string.IsNullOrEmpty(metadata.MetadataSettings?.GroupNumeric))
-                    {
-                        value = value.Replace(metadata.MetadataSettings?.GroupNumeric, string.Empty);
-                    }
-                    if (!string.IsNullOrEmpty(metadata.MetadataSettings?.DecimalSeparator))
-                    {
-                        value = value.Replace(metadata.MetadataSettings?.DecimalSeparator, ",");
-                    }
+                    value = value.Replace(metadata.MetadataSettings?.GroupNumeric, string.Empty);
                 }
-                else
+                if (!string.IsNullOrEmpty(metadata.MetadataSettings?.DecimalSeparator))
+                {
+                    value = value.Replace(metadata.MetadataSettings?.DecimalSeparator, ",");
+                }
+                if (!decimal.TryParse(value, out decimal outDecimal) && !int.TryParse(value, out int outInteger))
                 {
                     throw new Exception(string.Format(Resources.Resource.DataImporter_ErrorExtractionDecimalType, metadata.IdDMS, metadataNode.Value, metadata.MetadataSettings?.Type));
                 }

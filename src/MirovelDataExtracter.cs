@@ -591,12 +591,12 @@ namespace DIExtraction
                     // Check if the document's modification date has a valid format
                     DateTime isDateValid;
                     // The source's new date is stored only when it parses, and it is normalised to
-                    // second precision.
+                    // millisecond precision, as the dates compared with it are.
                     if (DateTime.TryParse(document.ModificationDate, out isDateValid))
                     {
                         DbAccess.UpdateModificationDateOfDocument(
                             document.Id,
-                            isDateValid.ToString("yyyy-MM-dd HH:mm:ss"),
+                            isDateValid.ToString(MillisecondDateFormat),
                             this.MysqlConnection);
                     }
                 }
@@ -641,9 +641,10 @@ namespace DIExtraction
                         }
 
                         // Each version takes two version numbers, itself and its copy, so the
-                        // parent's copy comes after them. With 2 versions, the copy gets 2*2+1 =
-                        // 5. On failure, -1 gives -1.
-                        int? numVersion = nbVersion * 2 + 1;
+                        // parent's copy takes the number after the highest one staged under it.
+                        // With 2 new versions of a new document, the copy gets 2*2+1 = 5. On
+                        // failure, -1 gives -1.
+                        int? numVersion = nbVersion == -1 ? -1 : DbAccess.GetMaxVersionNumber(document.Id, this.MysqlConnection) + 1;
 
                         this.AddDocumentCopy(document, dashboardViewModel.ImportID, numVersion);
                     }

@@ -12,7 +12,8 @@ namespace DIExtraction.Tests
             int importID = NewImportID();
             WriteFile("Mapping/FilingCategories.csv", "PortalFilingCategory;SourceFilingCategory\nTax;Invoices\nTAX;Receipts\nHR;Payslips\n");
             WriteFile("Mapping/Metadata/Tax.csv", "PortalMetadata;SourceMetadata;Type\nAmount;total;Numeric\nDate;issued;date\nTitle;subject\n");
-            WriteFile("Mapping/Metadata/HR.csv", "PortalMetadata;SourceMetadata\nEmployee;name\n");
+            // A row with one label is skipped, and the rows after it are imported.
+            WriteFile("Mapping/Metadata/HR.csv", "PortalMetadata;SourceMetadata\nRemark\nEmployee;name\n");
 
             DataFiling.ImportFilingCategoriesAndMetadatasFromCSVFileIntoDB(importID);
 
@@ -41,7 +42,7 @@ namespace DIExtraction.Tests
 
             Exception error = Assert.Throws<Exception>(() => DataFiling.ImportFilingCategoriesAndMetadatasFromCSVFileIntoDB(importID));
 
-            Assert.Equal(string.Format(DICommon.Resources.Resource.DataImporter_InvalidConfigurationMappingFilingRule, 2, "Mapping/FilingCategories.csv"), error.Message);
+            Assert.Equal(string.Format(DICommon.Resources.Resource.DataImporter_InvalidConfigurationMappingFilingRule, 3, "Mapping/FilingCategories.csv"), error.Message);
             Assert.Empty(Rows("SELECT id FROM filing_category WHERE import_id = @p0", importID));
         }
 

@@ -34,13 +34,13 @@ namespace DIExtraction.Tests
         }
 
         /// <summary>Creates the import, its metadata being title, issued (date) and amount (decimal) at the given node, and starts the watcher.</summary>
-        private int Start(GenericConfig config, string node)
+        private int Start(GenericConfig config, string node, string amountSettings = AmountSettings)
         {
             dashboard.ImportID = NewImportID();
             CreateImport(dashboard.ImportID, config,
                 (node + "/title/text()", null, null),
                 (node + "/issued/text()", MetadataTypeEnum.Date, DateSettings),
-                (node + "/amount/text()", MetadataTypeEnum.Decimal, AmountSettings));
+                (node + "/amount/text()", MetadataTypeEnum.Decimal, amountSettings));
             new GenericDataExtracter().ExtractDocuments(config, dashboard);
             return dashboard.ImportID;
         }
@@ -48,16 +48,17 @@ namespace DIExtraction.Tests
         [Fact]
         public void ExtractsEachDocumentOfAnXmlFile()
         {
-            WriteFile("in/batch.xml", "<docs><doc><title>Invoice 1</title><issued>05/03/2021</issued><amount>1,234.50</amount><file>/share/a/inv1.pdf</file></doc>" +
+            WriteFile("in/batch.xml", "<docs><doc><title>Invoice 1</title><issued>05/03/2021</issued><amount>1.234,5</amount><file>/share/a/inv1.pdf</file></doc>" +
                 "<doc><title>Invoice 2</title><file>/share/b/inv2.tif</file></doc></docs>");
 
-            int importID = Start(Config(FileExtension.XML, "in", "/docs/doc/file"), "/docs/doc");
+            // Separators other than the machine culture's are replaced before the value is parsed.
+            int importID = Start(Config(FileExtension.XML, "in", "/docs/doc/file"), "/docs/doc", "{\"GroupNumeric\":\".\",\"DecimalSeparator\":\",\"}");
 
             WaitFor(() => !File.Exists(Path.Combine(WorkFolder, "in/batch.xml")));
             Assert.Equal(new[] { "inv1|.pdf|/share/a\\|SOURCE|0", "inv2|.tif|/share/b\\|SOURCE|0" }, Documents(importID));
             Assert.Equal(new[]
                 {
-                    "inv1:/docs/doc/title/text()=Invoice 1", "inv1:/docs/doc/issued/text()=2021-03-05", "inv1:/docs/doc/amount/text()=1234,50",
+                    "inv1:/docs/doc/title/text()=Invoice 1", "inv1:/docs/doc/issued/text()=2021-03-05", "inv1:/docs/doc/amount/text()=1234,5",
                     "inv2:/docs/doc/title/text()=Invoice 2"
                 }, MetadataValues(importID));
             string lastId = Rows("SELECT MAX(id) FROM document WHERE import_id = @p0", importID)[0][0];

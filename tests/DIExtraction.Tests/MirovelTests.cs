@@ -162,7 +162,7 @@ namespace DIExtraction.Tests
             AddMirovelDocument("D2", "INVOICES/", "Receipt", "2021-03-02 10:00:00");
             CreateImport(new[] { root + "/INVOICES/" });
             Extract();
-            Document("UPDATE doc_documents SET doc_updatedate = '2021-05-01 10:00:00' WHERE doc_docid = @p0", "D1" + root);
+            Document("UPDATE doc_documents SET doc_updatedate = '2021-05-01 10:00:00.250' WHERE doc_docid = @p0", "D1" + root);
             AddMirovelDocument("V1", "INVOICES/", "Invoice", "2021-03-01 10:00:00", "2021-04-01 10:00:00", parent: "D1", version: "1");
 
             // A full rescan: the root path no longer resumes from its saved date.
@@ -172,10 +172,18 @@ namespace DIExtraction.Tests
 
             // Both documents were still waiting for import; only the modified one is extracted again.
             Assert.Equal((1, 2, 1), (secondRun.NbDocsTotal, secondRun.NbDocstoImportTotal, secondRun.NbDocsExtracted));
-            Assert.Equal(new[] { "D1|Invoice|.pdf|-|-|-", "D1|CD1|.pdf|D1|1|-", "D2|Receipt|.pdf|-|-|-", "D2|CD2|.pdf|D2|1|-", "V1|Invoice|.pdf|D1|2|-", "V1|CV1|.pdf|D1|3|-", "D1|CD1|.pdf|D1|3|-" },
-                Staged());
-            Assert.Equal(new[] { "2021-05-01 10:00:00.000", "2021-03-02 10:00:00.000" },
-                Rows("SELECT modification_date FROM document WHERE import_id = @p0 AND parent_id IS NULL ORDER BY id", dashboard.ImportID).Select(r => DateTime.Parse(r[0]).ToString("yyyy-MM-dd HH:mm:ss.fff")));
+            // The parent's new copy is numbered after the copies already staged under it.
+            var staged = new[] { "D1|Invoice|.pdf|-|-|-", "D1|CD1|.pdf|D1|1|-", "D2|Receipt|.pdf|-|-|-", "D2|CD2|.pdf|D2|1|-", "V1|Invoice|.pdf|D1|2|-", "V1|CV1|.pdf|D1|3|-", "D1|CD1|.pdf|D1|4|-" };
+            Assert.Equal(staged, Staged());
+
+            // A third full rescan reads the updated document again, with its milliseconds, and skips it.
+            config.RootPaths.Single().ImportFromDate = null;
+            var thirdRun = new DashboardViewModel { ImportID = dashboard.ImportID };
+            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, thirdRun);
+            Assert.Equal(0, thirdRun.NbDocsExtracted);
+            Assert.Equal(staged, Staged());
+            Assert.Equal(new[] { "2021-05-01 10:00:00.250", "2021-03-02 10:00:00.000" },
+                Rows("SELECT CAST(modification_date AS CHAR) FROM document WHERE import_id = @p0 AND parent_id IS NULL ORDER BY id", dashboard.ImportID).Select(r => r[0]));
         }
 
         [Fact]
@@ -192,6 +200,12 @@ namespace DIExtraction.Tests
 
             Assert.Equal(new[] { "F|February|.pdf|-|-|-", "F|CF|.pdf|F|1|-" }, Staged());
             Assert.Equal(1, dashboard.NbDocsTotal);
+
+            // A new range that ends before the root's saved date replaces that date.
+            config.ImportFromDate = "2021-01-01";
+            config.ImportToDate = "2021-01-31";
+            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, new DashboardViewModel { ImportID = dashboard.ImportID });
+            Assert.Equal(new[] { "F|February|.pdf|-|-|-", "F|CF|.pdf|F|1|-", "J|January|.pdf|-|-|-", "J|CJ|.pdf|J|1|-" }, Staged());
         }
     }
 }
