@@ -86,9 +86,12 @@ namespace DIExtraction.Tests
             }
         }
 
-        private void Extract()
+        /// <summary>Runs the extraction with the test's dashboard, or for a later run of the import with a new one; returns the dashboard used.</summary>
+        private DashboardViewModel Extract(bool laterRun = false)
         {
-            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, dashboard);
+            var run = laterRun ? new DashboardViewModel { ImportID = dashboard.ImportID } : dashboard;
+            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, run);
+            return run;
         }
 
         /// <summary>The import's documents as "id_source|name|extension|parent's id_source|version|status".</summary>
@@ -167,8 +170,7 @@ namespace DIExtraction.Tests
 
             // A full rescan: the root path no longer resumes from its saved date.
             config.RootPaths.Single().ImportFromDate = null;
-            var secondRun = new DashboardViewModel { ImportID = dashboard.ImportID };
-            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, secondRun);
+            var secondRun = Extract(laterRun: true);
 
             // Both documents were still waiting for import; only the modified one is extracted again.
             Assert.Equal((1, 2, 1), (secondRun.NbDocsTotal, secondRun.NbDocstoImportTotal, secondRun.NbDocsExtracted));
@@ -178,9 +180,7 @@ namespace DIExtraction.Tests
 
             // A third full rescan reads the updated document again, with its milliseconds, and skips it.
             config.RootPaths.Single().ImportFromDate = null;
-            var thirdRun = new DashboardViewModel { ImportID = dashboard.ImportID };
-            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, thirdRun);
-            Assert.Equal(0, thirdRun.NbDocsExtracted);
+            Assert.Equal(0, Extract(laterRun: true).NbDocsExtracted);
             Assert.Equal(staged, Staged());
             Assert.Equal(new[] { "2021-05-01 10:00:00.250", "2021-03-02 10:00:00.000" },
                 Rows("SELECT CAST(modification_date AS CHAR) FROM document WHERE import_id = @p0 AND parent_id IS NULL ORDER BY id", dashboard.ImportID).Select(r => r[0]));
@@ -204,7 +204,7 @@ namespace DIExtraction.Tests
             // A new range that ends before the root's saved date replaces that date.
             config.ImportFromDate = "2021-01-01";
             config.ImportToDate = "2021-01-31";
-            new MirovelDataExtracter().ExtractDocuments(DIConfig.DIConfigInstance.DbConfig, config, new DashboardViewModel { ImportID = dashboard.ImportID });
+            Extract(laterRun: true);
             Assert.Equal(new[] { "F|February|.pdf|-|-|-", "F|CF|.pdf|F|1|-", "J|January|.pdf|-|-|-", "J|CJ|.pdf|J|1|-" }, Staged());
         }
     }
