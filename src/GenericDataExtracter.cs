@@ -174,8 +174,9 @@ namespace DIExtraction
                 }
                 else
                 {
-                    int idFilingCategory = DbAccess.GetsourceFilingCategory(currentDashboardViewModel.ImportID, Utility.MySqlConnectionInstance).Id;
-                    string idFC = idFilingCategory.ToString();
+                    // An import without a filing category gets an error document without one.
+                    int? idFilingCategory = DbAccess.GetsourceFilingCategory(currentDashboardViewModel.ImportID, Utility.MySqlConnectionInstance)?.Id;
+                    string idFC = idFilingCategory?.ToString();
                     AddDocumentExtractionError(metadataFilePath, idFC, Resources.Resource.DataImporter_ErrorWhileExtraction + ex.Message);
                 }
                 currentDashboardViewModel.AddDIMessage(new DIMessage(DIEnum.ReportAction.StatusUpdate, string.Format(Resources.Resource.DataImporter_ErrorExtraction, metadataFilePath), "Red"));
@@ -248,7 +249,8 @@ namespace DIExtraction
 
                     if (metadataNode != null)
                     {
-                        string value = metadataNode.Value;
+                        // InnerText reads a text node, an attribute and an element alike.
+                        string value = metadataNode.InnerText;
 
                         value = ValidateMetadataValue(metadata, metadataNode, value);
 
@@ -335,7 +337,7 @@ namespace DIExtraction
         /// <summary>
         /// The target name is built as temp folder, then document id, an underscore, and the
         /// metadata file name, for example 0_invoices.xml. On a name clash a counter suffix from _0
-        /// up to _49 is tried. After 50 clashes the move is attempted on the last name anyway.
+        /// upwards is tried until a free name is found.
         /// </summary>
         private void MoveMetadataFileToTemp(string metadataFilePath, string extension, int idDocument)
         {
@@ -350,7 +352,7 @@ namespace DIExtraction
                 string newPath = string.Format("{0}{1}_{2}", DIConst.ImportsDataFolderTemp, idDocument, Path.GetFileNameWithoutExtension(metadataFilePath));
                 string originalNewPath = newPath;
                 //test if file exists and if it does add iterator
-                while (File.Exists(newPath + extension) && i < 50)
+                while (File.Exists(newPath + extension))
                 {
                     newPath = originalNewPath + "_" + i++;
                 }
@@ -494,7 +496,7 @@ namespace DIExtraction
                 value = outDate.ToString("yyyy-MM-dd");
                 if (outDate == DateTime.MinValue)
                 {
-                    throw new Exception(string.Format(Resources.Resource.DataImporter_ErrorExtractionDateFormat, metadata.IdDMS, metadataNode.Value, metadata.MetadataSettings?.DateFormat));
+                    throw new Exception(string.Format(Resources.Resource.DataImporter_ErrorExtractionDateFormat, metadata.IdDMS, metadataNode.InnerText, metadata.MetadataSettings?.DateFormat));
                 }
             }
             else if (metadata.MetadataSettings?.Type == DIEnum.MetadataTypeEnum.Decimal || metadata.MetadataSettings?.Type == DIEnum.MetadataTypeEnum.Numeric)
@@ -514,7 +516,7 @@ namespace DIExtraction
                 }
                 if (!decimal.TryParse(value, out decimal outDecimal) && !int.TryParse(value, out int outInteger))
                 {
-                    throw new Exception(string.Format(Resources.Resource.DataImporter_ErrorExtractionDecimalType, metadata.IdDMS, metadataNode.Value, metadata.MetadataSettings?.Type));
+                    throw new Exception(string.Format(Resources.Resource.DataImporter_ErrorExtractionDecimalType, metadata.IdDMS, metadataNode.InnerText, metadata.MetadataSettings?.Type));
                 }
             }
 
@@ -530,6 +532,7 @@ namespace DIExtraction
         /// </summary>
         private void Watcher()
         {
+            List<UNCAccessWithCredentials> remoteConnections = new List<UNCAccessWithCredentials>();
             try
             {
                 while (true)
@@ -542,22 +545,20 @@ namespace DIExtraction
                     {
                         if (folder.UseRemoteFolder)
                         {
-                            // The credentials are used here only to check access, and the handle
-                            // is released at the end of the using block. The listing below is done
-                            // afterwards, under the process's own rights.
-                            using (UNCAccessWithCredentials unc = new UNCAccessWithCredentials())
+                            // The credentialed connection is kept while the files below are listed
+                            // and extracted, and released at the end of the pass.
+                            UNCAccessWithCredentials unc = new UNCAccessWithCredentials();
+                            remoteConnections.Add(unc);
+                            if (unc.NetUseWithCredentials(folder.Value, folder.RemoteFolderSettings.Login, folder.RemoteFolderSettings.Domain, folder.RemoteFolderSettings.Password))
                             {
-                                if (unc.NetUseWithCredentials(folder.Value, folder.RemoteFolderSettings.Login, folder.RemoteFolderSettings.Domain, folder.RemoteFolderSettings.Password))
+                                if (string.IsNullOrEmpty(folder.Value) || !Directory.Exists(folder.Value))
                                 {
-                                    if (string.IsNullOrEmpty(folder.Value) || !Directory.Exists(folder.Value))
-                                    {
-                                        LogManager.Error(string.Format($"{folder.Value} is empty or not accessible."), typeof(GenericDataExtracter));
-                                    }
+                                    LogManager.Error(string.Format($"{folder.Value} is empty or not accessible."), typeof(GenericDataExtracter));
                                 }
-                                else
-                                {
-                                    LogManager.Error(string.Format(Resources.Resource.DataImporter_RemoteFolderAccessError, folder.Value), typeof(GenericDataExtracter));
-                                }
+                            }
+                            else
+                            {
+                                LogManager.Error(string.Format(Resources.Resource.DataImporter_RemoteFolderAccessError, folder.Value), typeof(GenericDataExtracter));
                             }
                         }
                     }
@@ -569,6 +570,13 @@ namespace DIExtraction
                         // With an unrecognised extension setting, the pattern stays "*" and every
                         // file is picked up.
                         string searchPattern = "*";
+                        // A missing or unreachable folder is skipped in this pass; the others are
+                        // still read.
+                        if (!Directory.Exists(sfolder.Value))
+                        {
+                            LogManager.Error($"{sfolder.Value} is empty or not accessible.", typeof(GenericDataExtracter));
+                            continue;
+                        }
                         DirectoryInfo folder = new DirectoryInfo(sfolder.Value);
 
                         if (currentGenericConfig.FileExtension == DIEnum.FileExtension.XML)
@@ -611,6 +619,8 @@ namespace DIExtraction
                         currentDashboardViewModel.StopTreatement();
                     }
 
+                    remoteConnections.ForEach(unc => unc.Dispose());
+                    remoteConnections.Clear();
                     Thread.Sleep(5000);
                 }
 
@@ -634,6 +644,10 @@ namespace DIExtraction
                 }
 
                 throw;
+            }
+            finally
+            {
+                remoteConnections.ForEach(unc => unc.Dispose());
             }
 
         }

@@ -210,9 +210,9 @@ namespace DIExtraction.GedFolderToQueue
                     //undo all changes
                     myTransaction.Rollback();
                     // The rollback discarded the row, so a fresh document row carrying the error
-                    // is written outside the transaction. This lookup can throw again if the
-                    // category is still null.
-                    var idSourceFilingCategory = DbAccess.GetsourceFilingCategory(currentDashboardViewModel.ImportID, DICommon.Helper.Utility.MySqlConnectionInstance).Id.ToString();
+                    // is written outside the transaction, without a category when the import
+                    // still has none.
+                    var idSourceFilingCategory = DbAccess.GetsourceFilingCategory(currentDashboardViewModel.ImportID, DICommon.Helper.Utility.MySqlConnectionInstance)?.Id.ToString();
                     AddDocumentExtractionError(filePath, idSourceFilingCategory, Resource.DataImporter_ErrorWhileExtraction + e.Message);
                 }
 

@@ -33,14 +33,14 @@ namespace DIExtraction.Tests
             };
         }
 
-        /// <summary>Creates the import, its metadata being title, issued (date) and amount (decimal) at the given node, and starts the watcher.</summary>
-        private int Start(GenericConfig config, string node, string amountSettings = AmountSettings)
+        /// <summary>Creates the import, its metadata being title, issued (date) and amount (decimal) at the given node, each read through the text step, and starts the watcher.</summary>
+        private int Start(GenericConfig config, string node, string amountSettings = AmountSettings, string text = "/text()")
         {
             dashboard.ImportID = NewImportID();
             CreateImport(dashboard.ImportID, config,
-                (node + "/title/text()", null, null),
-                (node + "/issued/text()", MetadataTypeEnum.Date, DateSettings),
-                (node + "/amount/text()", MetadataTypeEnum.Decimal, amountSettings));
+                (node + "/title" + text, null, null),
+                (node + "/issued" + text, MetadataTypeEnum.Date, DateSettings),
+                (node + "/amount" + text, MetadataTypeEnum.Decimal, amountSettings));
             new GenericDataExtracter().ExtractDocuments(config, dashboard);
             return dashboard.ImportID;
         }
@@ -69,16 +69,17 @@ namespace DIExtraction.Tests
         [Fact]
         public void SameNameModeStagesTheFileOfTheMetadataFileName()
         {
-            WriteFile("in/scan1.xml", "<doc><title>Scan 1</title></doc>");
+            WriteFile("in/scan1.xml", "<doc><title>Scan 1</title><amount>1,250.5</amount></doc>");
             WriteFile("in/scan1.tif", "image");
             WriteFile("in/scan2.xml", "<doc><title>Scan 2</title></doc>");
 
-            int importID = Start(Config(FileExtension.XML, "in", useSameName: true), "/doc");
+            // The metadata XPaths select elements.
+            int importID = Start(Config(FileExtension.XML, "in", useSameName: true), "/doc", text: "");
 
             WaitFor(() => dashboard.NbDocsExtracted == 2);
             string folder = Path.Combine(WorkFolder, "in") + "\\";
             Assert.Equal(new[] { "scan1|.tif|" + folder + "|SOURCE|0", "scan2|.pdf|" + folder + "|SOURCE|0" }, Documents(importID));
-            Assert.Equal(new[] { "scan1:/doc/title/text()=Scan 1", "scan2:/doc/title/text()=Scan 2" }, MetadataValues(importID));
+            Assert.Equal(new[] { "scan1:/doc/title=Scan 1", "scan1:/doc/amount=1250,5", "scan2:/doc/title=Scan 2" }, MetadataValues(importID));
             WaitFor(() => !File.Exists(Path.Combine(WorkFolder, "in/scan2.xml")));
             string[] ids = Rows("SELECT id FROM document WHERE import_id = @p0 ORDER BY id", importID).Select(r => r[0]).ToArray();
             Assert.True(File.Exists(Path.Combine(WorkFolder, "ImportsData/Temp", ids[0] + "_scan1.xml")));
@@ -108,6 +109,10 @@ namespace DIExtraction.Tests
                 "<doc><title>No file</title></doc></docs>");
             WriteFile("in/2-broken.xml", "<docs><doc>");
             WriteFile("ImportsData/Temp/0_2-broken.xml", "an earlier file of that name");
+            for (int i = 0; i < 50; i++)
+            {
+                WriteFile("ImportsData/Temp/0_2-broken_" + i + ".xml", "an earlier file of that name");
+            }
             WriteFile("in/3-good.xml", "<docs><doc><title>Good</title><amount>12x</amount><file>/share/good.pdf</file></doc></docs>");
 
             int importID = Start(Config(FileExtension.XML, "in", "/docs/doc/file"), "/docs/doc");
@@ -126,7 +131,21 @@ namespace DIExtraction.Tests
                 }, Errors(importID).OrderBy(e => e));
             Assert.Equal(4, dashboard.NbDocsErrorExtraction);
             Assert.Equal(4, dashboard.Messages.Count(m => m.Color == "Red"));
-            Assert.True(File.Exists(Path.Combine(WorkFolder, "ImportsData/Temp/0_2-broken_0.xml")));
+            Assert.Equal("<docs><doc>", File.ReadAllText(Path.Combine(WorkFolder, "ImportsData/Temp/0_2-broken_50.xml")));
+        }
+
+        [Fact]
+        public void RecordsTheErrorOfAFileWhoseImportHasNoFilingCategoryAndGoesOn()
+        {
+            WriteFile("in/batch.xml", "<docs/>");
+            GenericConfig config = Config(FileExtension.XML, "in", "/docs/doc/file");
+            dashboard.ImportID = NewImportID();
+            DataImporterDAO.DbAccess.InsertConfiguration(dashboard.ImportID, config);
+            new GenericDataExtracter().ExtractDocuments(config, dashboard);
+
+            WaitFor(() => Errors(dashboard.ImportID).Any());
+            Assert.Equal(new[] { "batch|.xml|" + Path.Combine(WorkFolder, "in") + "\\|-|1" }, Documents(dashboard.ImportID));
+            Assert.False(dashboard.EndExtraction);
         }
 
         [Fact]
@@ -148,11 +167,15 @@ namespace DIExtraction.Tests
         }
 
         [Fact]
-        public void ExtractsFromARemoteFolderItCanConnectTo()
+        public void ExtractsFromARemoteFolderItCanConnectToAndSkipsTheOthers()
         {
             GenericConfig config = Config(FileExtension.XML, "share", "/docs/doc/file");
-            config.SharedFolders[0].UseRemoteFolder = true;
-            config.SharedFolders[0].RemoteFolderSettings = new RemoteFolderSettings { Login = "importer", Domain = "CORP", Password = "secret" };
+            config.SharedFolders.Insert(0, new SharedFolder { Value = Path.Combine(WorkFolder, "missing") });
+            foreach (SharedFolder folder in config.SharedFolders)
+            {
+                folder.UseRemoteFolder = true;
+                folder.RemoteFolderSettings = new RemoteFolderSettings { Login = "importer", Domain = "CORP", Password = "secret" };
+            }
             WriteFile("share/batch.xml", "<docs><doc><title>Invoice 1</title><file>/share/inv1.pdf</file></doc></docs>");
 
             int importID = Start(config, "/docs/doc");

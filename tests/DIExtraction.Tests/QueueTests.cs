@@ -110,6 +110,20 @@ namespace DIExtraction.Tests
         }
 
         [Fact]
+        public void RecordsTheErrorOfAFileWhoseImportHasNoFilingCategoryAndGoesOn()
+        {
+            WriteFile("in/a.pdf", "A");
+            var config = new FolderToQueueConfig { Configurations = { Folder("in", "jdoe") } };
+            DataImporterDAO.DbAccess.InsertConfiguration(dashboard.ImportID, config);
+            new FolderToQueueDataExtracter().ExtractDocuments(config, dashboard);
+
+            WaitFor(() => dashboard.NbDocsErrorExtraction == 1);
+            Assert.Equal(new[] { "a|.pdf|" + Path.Combine(WorkFolder, "in") + "\\|-|1" }, Documents(dashboard.ImportID));
+            Assert.StartsWith("a:" + DICommon.Resources.Resource.DataImporter_ErrorWhileExtraction, Errors(dashboard.ImportID).Single());
+            Assert.False(dashboard.EndExtraction);
+        }
+
+        [Fact]
         public void StagesTheFilesOfRemoteFoldersItCanReachAndLogsTheOthers()
         {
             WriteFile("share/a.pdf", "A");
