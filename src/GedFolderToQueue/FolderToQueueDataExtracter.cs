@@ -22,6 +22,9 @@ namespace DIExtraction.GedFolderToQueue
 
         private List<Metadata> metadatas;
 
+        // The credentialed connections of the remote folders, kept while a pass moves their files.
+        private readonly List<UNCAccessWithCredentials> remoteConnections = new List<UNCAccessWithCredentials>();
+
         public MySqlConnection MysqlConnection
         {
             get
@@ -230,25 +233,25 @@ namespace DIExtraction.GedFolderToQueue
         }
 
         /// <summary>
-        /// Check the access to remote folder where document are moved
+        /// Check the access to remote folder where document are moved; the connection is kept
+        /// until the end of the pass
         /// </summary>
         private void CheckSharedFolderAccess(SharedFolderQueue sharedFolderQueue)
         {
             try
             {
-                using (UNCAccessWithCredentials unc = new UNCAccessWithCredentials())
+                UNCAccessWithCredentials unc = new UNCAccessWithCredentials();
+                remoteConnections.Add(unc);
+                if (unc.NetUseWithCredentials(sharedFolderQueue.Value, sharedFolderQueue.RemoteFolderSettings.Login, sharedFolderQueue.RemoteFolderSettings.Domain, Encryption.Decrypt(sharedFolderQueue.RemoteFolderSettings.Password, "ENCRYPTION_KEY_PLACEHOLDER")))
                 {
-                    if (unc.NetUseWithCredentials(sharedFolderQueue.Value, sharedFolderQueue.RemoteFolderSettings.Login, sharedFolderQueue.RemoteFolderSettings.Domain, Encryption.Decrypt(sharedFolderQueue.RemoteFolderSettings.Password, "ENCRYPTION_KEY_PLACEHOLDER")))
+                    if (string.IsNullOrEmpty(sharedFolderQueue.Value) || !Directory.Exists(sharedFolderQueue.Value))
                     {
-                        if (string.IsNullOrEmpty(sharedFolderQueue.Value) || !Directory.Exists(sharedFolderQueue.Value))
-                        {
-                            LogManager.Error($"{sharedFolderQueue.Value} is empty or not accessible.", typeof(FolderToQueueDataExtracter));
-                        }
+                        LogManager.Error($"{sharedFolderQueue.Value} is empty or not accessible.", typeof(FolderToQueueDataExtracter));
                     }
-                    else
-                    {
-                        LogManager.Error(string.Format(Resource.DataImporter_RemoteFolderAccessError, sharedFolderQueue.Value), typeof(FolderToQueueDataExtracter));
-                    }
+                }
+                else
+                {
+                    LogManager.Error(string.Format(Resource.DataImporter_RemoteFolderAccessError, sharedFolderQueue.Value), typeof(FolderToQueueDataExtracter));
                 }
             }
             catch (Exception e)
@@ -392,6 +395,8 @@ namespace DIExtraction.GedFolderToQueue
                     LogManager.Debug("Watch for folder queue files", typeof(FolderToQueueDataExtracter));
 
                     ProcessFolderConfigurations(ignoredFiles);
+                    remoteConnections.ForEach(unc => unc.Dispose());
+                    remoteConnections.Clear();
 
                     // Waits five seconds between full scans of all configured folders. The loop
                     // never exits normally; it ends only when an exception propagates out of a
@@ -423,6 +428,10 @@ namespace DIExtraction.GedFolderToQueue
                     currentDashboardViewModel.StopTreatement();
                 }
                 throw;
+            }
+            finally
+            {
+                remoteConnections.ForEach(unc => unc.Dispose());
             }
         }
     }
