@@ -47,11 +47,13 @@ namespace DIExtraction
         #region Get versions
         /// <summary>
         /// Older versions point to their parent through Doc_VerParentId. The row number ordered by
-        /// doc_version becomes the Version value, counting 1, 2, 3 and so on.
+        /// doc_version becomes the Version value, counting 1, 2, 3 and so on. It is numbered over
+        /// all versions of the parent in the inner query, before a date clause appended to the
+        /// outer WHERE filters them.
         /// </summary>
-        private const string selectMirovelDocumentVersions = @"SELECT ROW_NUMBER() OVER(ORDER BY doc_version) docVersion, doc_docid, doc_root, doc_name, doc_path, doc_ext, doc_verparentid, convert(char(23),convert(Datetime,doc_creationdate,101),121) as doc_creationdate,convert(char(23),convert(Datetime,doc_updatedate,101),121) as doc_updatedate
-                                                                   FROM doc_documents
-                                                                  WHERE Doc_VerParentId = @Doc_VerParentId ";
+        private const string selectMirovelDocumentVersions = @"SELECT docVersion, doc_docid, doc_root, doc_name, doc_path, doc_ext, doc_verparentid, convert(char(23),convert(Datetime,doc_creationdate,101),121) as doc_creationdate,convert(char(23),convert(Datetime,doc_updatedate,101),121) as doc_updatedate
+                                                                   FROM (SELECT ROW_NUMBER() OVER(ORDER BY doc_version) docVersion, doc_documents.* FROM doc_documents
+                                                                  WHERE Doc_VerParentId = @Doc_VerParentId) QueryResult WHERE docVersion > 0 ";
         #endregion
 
         #region Get documents count
@@ -88,7 +90,7 @@ namespace DIExtraction
         /// </summary>
         public static List<Document> GetSourceDocuments(SqlConnection sqlConnection, string rootPath, int startIndex, string ImportFromDate, string ImportToDate, MirovelConfig mirovelConfig)
         {
-            LogManager.Debug(string.Format("Start GetSourceDocuments for documents from: {0} to {1} having root path {2}", startIndex+1,startIndex+100, rootPath), typeof(DbAccessMirovel));
+            LogManager.Debug(string.Format("Start GetSourceDocuments for documents from: {0} to {1} having root path {2}", startIndex,startIndex+99, rootPath), typeof(DbAccessMirovel));
             List<Document> rowsDocument = new List<Document>();
             try
             {
@@ -97,9 +99,9 @@ namespace DIExtraction
                     sqlCmd.CommandTimeout = mirovelConfig.DbConfig.CommandTimeout;
                     sqlCmd.Parameters.Add(new SqlParameter("@rootPath", System.Data.SqlDbType.NVarChar) { Value = rootPath });
                     sqlCmd.Parameters.Add(new SqlParameter("@startIndex", System.Data.SqlDbType.Int) { Value = startIndex });
-                    // The window starts at startIndex and ends at startIndex + 100, the same range
-                    // that the debug messages report.
-                    sqlCmd.Parameters.Add(new SqlParameter("@lastIndex", System.Data.SqlDbType.Int) { Value = startIndex + 100 });
+                    // The window starts at startIndex and ends at startIndex + 99, 100 rows, the same
+                    // range that the debug messages report.
+                    sqlCmd.Parameters.Add(new SqlParameter("@lastIndex", System.Data.SqlDbType.Int) { Value = startIndex + 99 });
 
                     // The date parameters are added only for non-empty dates, which matches the
                     // clause that QueryGetSourceDocuments chose from the same two strings.
@@ -128,7 +130,7 @@ namespace DIExtraction
                         }
                     }
                 }
-                LogManager.Debug(string.Format("End GetSourceDocuments for documents from: {0} to {1} having root path {2}", startIndex+1, startIndex+100, rootPath), typeof(DbAccessMirovel));
+                LogManager.Debug(string.Format("End GetSourceDocuments for documents from: {0} to {1} having root path {2}", startIndex, startIndex+99, rootPath), typeof(DbAccessMirovel));
             }
             catch (Exception ex)
             {
@@ -273,7 +275,7 @@ namespace DIExtraction
                     value = setDocumentMetadata.Where(x => x[0] == Convert.ToString(meta.IdDMS)).Select(x => x[1]).FirstOrDefault();
                 }
 
-                rowsDocumentMetadata.Add(new DocumentMetadata() { MetaId = meta.Id, MetaValue = value, MetaType = (int)meta.MetadataSettings?.Type });
+                rowsDocumentMetadata.Add(new DocumentMetadata() { MetaId = meta.Id, MetaValue = value, MetaType = (int)(meta.MetadataSettings?.Type ?? 0) });
             }
 
             LogManager.Debug(string.Format("End GetDocumentMetadatas for document with idSource: {0}", docid), typeof(DbAccessMirovel));

@@ -139,6 +139,23 @@ namespace DIExtraction.Tests
         }
 
         [Fact]
+        public void ReadsPagesOfAHundredDocumentsNumbersVersionsAmongAllAndReadsMetadataWithoutSettings()
+        {
+            Document("INSERT INTO doc_documents SELECT CONCAT('P', seq, @p0), @p0, 'INVOICES/', 'Page', '.pdf', '2021-01-01' + INTERVAL seq MINUTE, NULL, '', NULL FROM seq_1_to_101", root);
+            AddMirovelDocument("V1", "INVOICES/", "Page", "2021-01-01", "2021-02-01", parent: "P1", version: "1");
+            AddMirovelDocument("V2", "INVOICES/", "Page", "2021-01-01", "2021-03-01", parent: "P1", version: "2");
+            AddVariable("P1", "title", "First");
+            using (var source = DbAccess.SqlConnection(config.DbConfig))
+            {
+                source.Open();
+                var pages = new[] { 1, 101 }.Select(start => DbAccessMirovel.GetSourceDocuments(source, root, start, null, null, config).Select(d => d.IdSource).ToList()).ToList();
+                Assert.Equal((100, 1, 101), (pages[0].Count, pages[1].Count, pages[0].Union(pages[1]).Count()));
+                Assert.Equal(new int?[] { 2 }, DbAccessMirovel.GetDocumentVersions(source, "P1" + root, "2021-02-15", 30).Select(v => v.Version));
+                Assert.Equal("First", DbAccessMirovel.GetDocumentMetadatas(source, "P1" + root, new List<Metadata> { new Metadata { IdDMS = "title" } }, 30, new Document()).Single().MetaValue);
+            }
+        }
+
+        [Fact]
         public void GivesTheLongestCategoryUnderAWildcardPathAndStagesDocumentsWithoutOneInError()
         {
             config.DocPaths.Add(new MirovelConfig.DocPath { Value = "ARCHIVE/", StartWith = "true" });
