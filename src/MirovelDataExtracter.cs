@@ -375,13 +375,13 @@ namespace DIExtraction
                 {
                     foreach (string path in this.StartWithDocPath)
                     {
-                        if (doc.Path.StartsWith(path))
+                        if (doc.Path.StartsWith(path, StringComparison.OrdinalIgnoreCase))
                         {
                             // With the list ordered by length, this picks the longest category
                             // under the configured prefix that is still a prefix of the document
                             // path. For a document at A\B\C\, a category A\B\ is chosen over A\.
                             FilingCategory filingCategoryWithWildcard = this.FilingCategories
-                                .Where(f => f.IdDMS.StartsWith(path) && doc.Path.StartsWith(f.IdDMS))
+                                .Where(f => f.IdDMS.StartsWith(path, StringComparison.OrdinalIgnoreCase) && doc.Path.StartsWith(f.IdDMS, StringComparison.OrdinalIgnoreCase))
                                 .FirstOrDefault();
 
                             if (filingCategoryWithWildcard != null)
@@ -515,8 +515,8 @@ namespace DIExtraction
                             dashboardViewModel.AddDIMessage(new DIMessage(DIEnum.ReportAction.Info, string.Format(Resource.DataImporter_ErrorExtraction, doc.IdSource), "Red"));
                             // If the document was already stored, the error is attached to it.
                             // Otherwise a row is inserted so the failure is visible in staging.
-                            // AddDocument resets Id to 0 on rollback, which sends rolled-back
-                            // documents down this insert path.
+                            // AddDocument resets Id to 0 on rollback of an insert, which sends
+                            // rolled-back new documents down this insert path.
                             if (doc.Id > 0)
                             {
                                 Utility.AddDocumentError(
@@ -681,9 +681,12 @@ namespace DIExtraction
                 if (mysqlTransaction != null)
                 {
                     mysqlTransaction.Rollback();
-                    // The Id is cleared because the row it pointed to no longer exists after the
-                    // rollback.
-                    document.Id = 0;
+                    // The Id of a row inserted here is cleared because the row no longer exists
+                    // after the rollback. An updated row still exists and keeps its Id.
+                    if (string.IsNullOrEmpty(documentModificationDate))
+                    {
+                        document.Id = 0;
+                    }
                 }
 
                 throw;

@@ -161,18 +161,19 @@ namespace DIExtraction.Tests
             config.DocPaths.Add(new MirovelConfig.DocPath { Value = "ARCHIVE/", StartWith = "true" });
             AddMirovelDocument("A1", "ARCHIVE/2020/JAN/", "January", "2021-01-10 09:00:00");
             AddMirovelDocument("A2", "ARCHIVE/OTHER/", "Other", "2021-01-11 09:00:00");
+            AddMirovelDocument("A3", "Archive/2020/Feb/", "February", "2021-01-11 10:00:00");
             AddMirovelDocument("I1", "INVOICES/", "Invoice", "2021-01-12 09:00:00");
             CreateImport(new[] { root + "/ARCHIVE/", root + "/ARCHIVE/2020/" });
             Rows("UPDATE filing_category SET id_dms = @p1 WHERE import_id = @p0 AND id_dms = @p2", dashboard.ImportID, root + "/INVOICES/", root + "/ARCHIVE/");
 
             Extract();
 
-            Assert.Equal(new[] { "January|" + root + "/ARCHIVE/2020/|-", "CA1|" + root + "/ARCHIVE/2020/|-", "Other|-|1" },
+            Assert.Equal(new[] { "January|" + root + "/ARCHIVE/2020/|-", "CA1|" + root + "/ARCHIVE/2020/|-", "Other|-|1", "February|" + root + "/ARCHIVE/2020/|-", "CA3|" + root + "/ARCHIVE/2020/|-" },
                 Rows("SELECT CONCAT_WS('|', REPLACE(d.name, @p1, ''), COALESCE(c.id_dms, '-'), COALESCE(d.import_status, '-')) FROM document d " +
                     "LEFT JOIN filing_category c ON c.id = d.id_filing_category WHERE d.import_id = @p0 ORDER BY d.id", dashboard.ImportID, root).Select(r => r[0]));
             Assert.Equal(new[] { "Other:" + DICommon.Resources.Resource.DataImporter_ErrorWhileExtraction + DICommon.Resources.Resource.DataImporter_DataExtracter_NoFilingCategoryFound },
                 Errors(dashboard.ImportID));
-            Assert.Equal((2, 1, 1), (dashboard.NbDocsTotal, dashboard.NbDocsExtracted, dashboard.NbDocsErrorExtraction));
+            Assert.Equal((3, 2, 1), (dashboard.NbDocsTotal, dashboard.NbDocsExtracted, dashboard.NbDocsErrorExtraction));
         }
 
         [Fact]
@@ -180,7 +181,7 @@ namespace DIExtraction.Tests
         {
             AddMirovelDocument("D1", "INVOICES/", "Invoice", "2021-03-01 10:00:00");
             AddMirovelDocument("D2", "INVOICES/", "Receipt", "2021-03-02 10:00:00");
-            CreateImport(new[] { root + "/INVOICES/" });
+            CreateImport(new[] { root + "/INVOICES/" }, ("title", null));
             Extract();
             Document("UPDATE doc_documents SET doc_updatedate = '2021-05-01 10:00:00.250' WHERE doc_docid = @p0", "D1" + root);
             AddMirovelDocument("V1", "INVOICES/", "Invoice", "2021-03-01 10:00:00", "2021-04-01 10:00:00", parent: "D1", version: "1");
@@ -201,6 +202,13 @@ namespace DIExtraction.Tests
             Assert.Equal(staged, Staged());
             Assert.Equal(new[] { "2021-05-01 10:00:00.250", "2021-03-02 10:00:00.000" },
                 Rows("SELECT CAST(modification_date AS CHAR) FROM document WHERE import_id = @p0 AND parent_id IS NULL ORDER BY id", dashboard.ImportID).Select(r => r[0]));
+
+            // An update that fails (settings mistyped) leaves the staged row in error, without a second row.
+            Rows("UPDATE metadata SET settings = '{' WHERE import_id = @p0", dashboard.ImportID);
+            Document("UPDATE doc_documents SET doc_updatedate = '2021-06-01' WHERE doc_docid = @p0", "D2" + root);
+            config.RootPaths.Single().ImportFromDate = null;
+            Extract(laterRun: true);
+            Assert.Equal(staged.Select(d => d.Replace("D2|Receipt|.pdf|-|-|-", "D2|Receipt|.pdf|-|-|1")), Staged());
         }
 
         [Fact]
