@@ -247,12 +247,15 @@ namespace DIExtraction
                     }
                     catch (Exception ex)
                     {
-                        // A cancel inside one root path is not logged. It is still swallowed here,
-                        // so the loop moves on to the next root path, where the next Stop check
-                        // raises it again.
+                        // A cancel inside one root path is not logged. It is rethrown, so no
+                        // later root path is extracted and the run ends at once.
                         if (ex.GetType() != typeof(OperationCanceledException))
                         {
                             LogManager.Error($"Error extracting documents for root path {rootPath}", typeof(MirovelDataExtracter), ex);
+                        }
+                        else
+                        {
+                            throw;
                         }
                     }
                 }

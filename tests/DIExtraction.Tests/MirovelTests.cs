@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DICommon;
 using DataImporterDAO;
 using DataImporterDAO.DIEnum;
@@ -209,6 +210,23 @@ namespace DIExtraction.Tests
             config.RootPaths.Single().ImportFromDate = null;
             Extract(laterRun: true);
             Assert.Equal(staged.Select(d => d.Replace("D2|Receipt|.pdf|-|-|-", "D2|Receipt|.pdf|-|-|1")), Staged());
+        }
+
+        [Fact]
+        public void ACancelDuringARootPathEndsTheRunAndLeavesItsDocumentsWaiting()
+        {
+            AddMirovelDocument("D1", "INVOICES/", "Invoice", "2021-03-01 10:00:00");
+            AddMirovelDocument("D2", "INVOICES/", "Receipt", "2021-03-02 10:00:00");
+            AddVariable("D1", "title", "Invoice March");
+            CreateImport(new[] { root + "/INVOICES/" }, ("title", null));
+            // The first document's metadata reads the replace values from a pipe, which the test opens to cancel.
+            Directory.CreateDirectory("Mapping");
+            System.Diagnostics.Process.Start("mkfifo", "Mapping/ReplaceValues.csv").WaitForExit();
+            var run = Task.Run(() => Extract());
+            Assert.True(Task.Run(() => { using (new StreamWriter("Mapping/ReplaceValues.csv")) { dashboard.TokenSource.Cancel(); } }).Wait(20000));
+
+            Assert.Throws<OperationCanceledException>(() => run.GetAwaiter().GetResult());
+            Assert.Equal(new[] { "D1|Invoice|.pdf|-|-|0", "D1|CD1|.pdf|D1|1|0" }, Staged());
         }
 
         [Fact]
