@@ -40,8 +40,8 @@ namespace DIExtraction
         /// </summary>
         public SqlConnection SqlConnection
         {
-            // The connection is opened lazily and reopened whenever it is not Open. Callers always
-            // go through this property rather than the field.
+            // The connection is opened lazily and reopened whenever it is not Open. Callers go
+            // through this property rather than the field, except the close at the end of a run.
             get
             {
                 if (MirovelConf == null)
@@ -279,7 +279,7 @@ namespace DIExtraction
             catch (Exception)
             {
                 dashboardViewModel.EndExtraction = true;
-                dashboardViewModel.ExtractionState = new DIMessage(DIEnum.ReportAction.Success, Resource.DataImporterUI_Status_Ended);
+                dashboardViewModel.ExtractionState = new DIMessage(DIEnum.ReportAction.ExtractionStatus, Resource.DataImporterUI_Status_Ended);
                 dashboardViewModel.StopTreatement();
                 throw;
             }
@@ -312,10 +312,10 @@ namespace DIExtraction
                 // import ID. The replace values stay cached.
                 this.filingCategories = null;
                 this.metadatas = null;
-                // These getters reopen a connection that is not open just to close it, so closing
-                // never fails on a null connection.
-                DbAccess.CloseConnection(this.SqlConnection);
-                DbAccess.CloseConnection(this.MysqlConnection);
+                // The fields are closed, not the getters, which would reopen a connection that is
+                // not open; CloseConnection passes over a null connection.
+                DbAccess.CloseConnection(this.sqlConnection);
+                DbAccess.CloseConnection(this.mysqlConnection);
             }
         }
 
@@ -640,7 +640,7 @@ namespace DIExtraction
                         // AddDocumentVersionsToDataImporter.
                         if (nbVersion == 0)
                         {
-                            this.InsertDocumentMetadatas(document, metadatasDocument, dashboardViewModel.ImportID, diDbConfig.CommandTimeout);
+                            allVersionSuccess = this.InsertDocumentMetadatas(document, metadatasDocument, dashboardViewModel.ImportID, diDbConfig.CommandTimeout);
                         }
 
                         // Each version takes two version numbers, itself and its copy, so the
@@ -649,7 +649,7 @@ namespace DIExtraction
                         // failure, -1 gives -1.
                         int? numVersion = nbVersion == -1 ? -1 : DbAccess.GetMaxVersionNumber(document.Id, this.MysqlConnection) + 1;
 
-                        this.AddDocumentCopy(document, dashboardViewModel.ImportID, numVersion);
+                        allVersionSuccess = this.AddDocumentCopy(document, dashboardViewModel.ImportID, numVersion) && allVersionSuccess;
                     }
                 }
 
@@ -800,7 +800,7 @@ namespace DIExtraction
                     // Only the last (current) version receives the metadata.
                     if (documentVersions.IndexOf(version) == documentVersions.Count - 1)
                     {
-                        versionInsert = this.InsertDocumentMetadatas(version, metadatasDocument, importID, timeout);
+                        versionInsert = this.InsertDocumentMetadatas(version, metadatasDocument, importID, timeout) && versionInsert;
                     }
 
                     if (this.AddDocumentCopy(version, importID) && versionInsert)
