@@ -80,7 +80,7 @@ namespace DIExtraction
                 {
                     int linesRead = lstFilingCategories.Count;
                     lstFilingCategories = Utility.RemoveFirstLineIfHeader(DIConst.CSV_MAPPING_FILING_CATEGORIES_HEADER, lstFilingCategories);
-                    Dictionary<string, int> filingCategorytPortalLabelVsIdMapping = new Dictionary<string, int>();
+                    Dictionary<string, int> filingCategoryPortalLabelVsIdMapping = new Dictionary<string, int>();
                     Dictionary<string, int> filingCategoryLabelVsIdMapping = new Dictionary<string, int>();
                     foreach (string[] strFilingCategory in lstFilingCategories)
                     {
@@ -89,10 +89,10 @@ namespace DIExtraction
                             // Labels are de-duplicated case-insensitively: "Tax" and "TAX" share
                             // one inserted category, and the first spelling seen is the one
                             // stored.
-                            if (!filingCategorytPortalLabelVsIdMapping.Keys.Contains(strFilingCategory[0].ToUpper()))
+                            if (!filingCategoryPortalLabelVsIdMapping.Keys.Contains(strFilingCategory[0].ToUpper()))
                             {
                                 int idPortal = DbAccess.InsertFilingCategory(strFilingCategory[0], importID, mySqlConnection);
-                                filingCategorytPortalLabelVsIdMapping.Add(strFilingCategory[0].ToUpper(), idPortal);
+                                filingCategoryPortalLabelVsIdMapping.Add(strFilingCategory[0].ToUpper(), idPortal);
                             }
 
                             if (!filingCategoryLabelVsIdMapping.Keys.Contains(strFilingCategory[1].ToUpper()))
@@ -104,7 +104,7 @@ namespace DIExtraction
                             // Both dictionaries hold the current row's labels by now, so the
                             // lookups cannot miss; a pair repeated in the file produces a second
                             // mapping insert.
-                            DbAccess.InsertMappingFilingCategory(filingCategoryLabelVsIdMapping[strFilingCategory[1].ToUpper()], filingCategorytPortalLabelVsIdMapping[strFilingCategory[0].ToUpper()], mySqlConnection);
+                            DbAccess.InsertMappingFilingCategory(filingCategoryLabelVsIdMapping[strFilingCategory[1].ToUpper()], filingCategoryPortalLabelVsIdMapping[strFilingCategory[0].ToUpper()], mySqlConnection);
                             count++;
                         }
                         else

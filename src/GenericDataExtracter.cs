@@ -107,23 +107,23 @@ namespace DIExtraction
         /// </summary>
         private string FindDocumentToExtract(string metadataFilePath)
         {
-            string extension = string.Empty;
+            string documentPath = string.Empty;
 
             foreach (string path in Directory.GetFiles(Path.GetDirectoryName(metadataFilePath)).ToList())
             {
                 if (Path.GetFileNameWithoutExtension(path).ToLower() == Path.GetFileNameWithoutExtension(metadataFilePath).ToLower() && path.ToLower() != metadataFilePath.ToLower())
                 {
-                    extension = path;
+                    documentPath = path;
                     break;
                 }
             }
 
-            if (string.IsNullOrWhiteSpace(extension))
+            if (string.IsNullOrWhiteSpace(documentPath))
             {
                 LogManager.Error(string.Format(string.Format("Cannot find document for associated metadata file {0}", metadataFilePath)), typeof(GenericDataExtracter));
             }
 
-            return extension;
+            return documentPath;
         }
         #endregion
         #region private void ExtractDocument(string metadataFilePath, GenericConfig genericConfig)

@@ -592,14 +592,14 @@ namespace DIExtraction
                     DbAccess.UpdateDocument(document.Id, null, dashboardViewModel.ImportID, this.MysqlConnection);
 
                     // Check if the document's modification date has a valid format
-                    DateTime isDateValid;
+                    DateTime modificationDate;
                     // The source's new date is stored only when it parses, and it is normalised to
                     // millisecond precision, as the dates compared with it are.
-                    if (DateTime.TryParse(document.ModificationDate, out isDateValid))
+                    if (DateTime.TryParse(document.ModificationDate, out modificationDate))
                     {
                         DbAccess.UpdateModificationDateOfDocument(
                             document.Id,
-                            isDateValid.ToString(MillisecondDateFormat),
+                            modificationDate.ToString(MillisecondDateFormat),
                             this.MysqlConnection);
                     }
                 }

@@ -352,10 +352,10 @@ namespace DIExtraction.GedFolderToQueue
 
                         // Logs and records each ignored file only the first time it is seen, so a
                         // file that stays in the folder is not logged again on every pass.
-                        foreach (var notIgnoredFile in shouldIgnoredFiles.Except(ignoredFiles))
+                        foreach (var newlyIgnoredFile in shouldIgnoredFiles.Except(ignoredFiles))
                         {
-                            LogManager.Info(string.Format("File ignored {0}", notIgnoredFile), typeof(FolderToQueueDataExtracter));
-                            ignoredFiles.Add(notIgnoredFile);
+                            LogManager.Info(string.Format("File ignored {0}", newlyIgnoredFile), typeof(FolderToQueueDataExtracter));
+                            ignoredFiles.Add(newlyIgnoredFile);
                         }
 
                         // Files that match an ignore pattern are dropped from this pass, whether
