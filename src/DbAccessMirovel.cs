@@ -264,15 +264,15 @@ namespace DIExtraction
                     // The column is chosen by the metadata type: index 2 holds var_num, index 3
                     // holds the formatted var_date, and index 1 holds var_value. When several rows
                     // share a name, the first row read wins.
-                    value = setDocumentMetadata.Where(x => x[0] == Convert.ToString(meta.IdDMS)).Select(x => x[2]).FirstOrDefault();
+                    value = setDocumentMetadata.Where(x => x[0] == meta.IdDMS).Select(x => x[2]).FirstOrDefault();
                 }
                 else if (meta.MetadataSettings?.Type == MetadataTypeEnum.DateTime)
                 {
-                    value = setDocumentMetadata.Where(x => x[0] == Convert.ToString(meta.IdDMS)).Select(x => x[3]).FirstOrDefault();
+                    value = setDocumentMetadata.Where(x => x[0] == meta.IdDMS).Select(x => x[3]).FirstOrDefault();
                 }
                 else
                 {
-                    value = setDocumentMetadata.Where(x => x[0] == Convert.ToString(meta.IdDMS)).Select(x => x[1]).FirstOrDefault();
+                    value = setDocumentMetadata.Where(x => x[0] == meta.IdDMS).Select(x => x[1]).FirstOrDefault();
                 }
 
                 rowsDocumentMetadata.Add(new DocumentMetadata() { MetaId = meta.Id, MetaValue = value, MetaType = (int)(meta.MetadataSettings?.Type ?? 0) });
@@ -562,7 +562,7 @@ namespace DIExtraction
             }
             catch (Exception ex)
             {
-                LogManager.Error(string.Format("Error AddCommandDateParameters to sqlCommand"), typeof(DbAccessMirovel), ex);
+                LogManager.Error("Error AddCommandDateParameters to sqlCommand", typeof(DbAccessMirovel), ex);
             }
         }
         #endregion

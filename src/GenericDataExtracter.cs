@@ -87,7 +87,7 @@ namespace DIExtraction
 
                 // The watcher runs in the background, and this method returns straight away.
                 // Errors inside the task do not reach the catch block below.
-                Task task = Task.Factory.StartNew(() => Watcher(), dashboardViewModel.TokenSource.Token);
+                Task.Factory.StartNew(() => Watcher(), dashboardViewModel.TokenSource.Token);
             }
             catch (Exception ex)
             {
@@ -146,7 +146,7 @@ namespace DIExtraction
 
                 if (config == null)
                 {
-                    LogManager.Error(string.Format("Configuration is null "), typeof(GenericDataExtracter));
+                    LogManager.Error("Configuration is null ", typeof(GenericDataExtracter));
                     currentDashboardViewModel.AddDIMessage(new DIMessage(DIEnum.ReportAction.StatusUpdate, Resources.Resource.DataImporter_InvalidGenericConfiguration, "Red"));
                 }
                 else
